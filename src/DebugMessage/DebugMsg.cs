@@ -55,6 +55,16 @@ namespace DebugMessage
             Console.WriteLine(string.Format(message,arg0));
         }
 
+        public static void WriteLine(string message, object arg0, object arg1)
+        {
+            if (_enable)
+            {
+                DateTime TD = DateTime.Now;
+                File.AppendAllText(_filePath, string.Format("{0} : {1} \r\n", TD, string.Format(message, arg0, arg1)));
+            }
+            Console.WriteLine(string.Format(message, arg0, arg1));
+        }
+
  
         public static void WriteLine(string message)
         {

@@ -1,5 +1,4 @@
 using DebugMessage;
-using DORVILIA.QManageUtils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -282,12 +282,12 @@ namespace IspVia
             // pid "0817" gives the key "21092827".
             vidPid = string.Format("{0}{1}", vid, pid.Replace("0", "2"));
             // For any VID other than 2109, the swapped key is replaced: the key uses the hex PID
-            // minus one, formatted as four lowercase digits. For example, pid "0A12" gives "0a11".
+            // minus one, upper-cased like the table keys. For example, pid "0A12" gives "0A11".
             // A PID that is not hex makes int.Parse throw.
             if (vid != "2109")
             {
                 int nextPID = int.Parse(pid, System.Globalization.NumberStyles.HexNumber) - 1;
-                vidPid = string.Format("{0}{1}", vid, nextPID.ToString("x4"));
+                vidPid = string.Format("{0}{1}", vid, nextPID.ToString("x4")).ToUpper();
             }
             // If the key has no match in ViaTargetIdUsb2, no target entry is written, and the USB2
             // section stays empty after the delete above.

@@ -187,7 +187,7 @@ namespace IspVia
         {
             // Only a process still running is disposed; Dispose releases the handle and does not
             // stop the tool.
-            if (!process.HasExited)
+            if (process != null && !process.HasExited)
             {
                 DebugMsg.WriteLine("Process {0} Destroy ", _toolName);
                 process.Dispose();
@@ -543,7 +543,7 @@ namespace IspVia
                         _isStart = false;
                         TimerStop();
                         // In the update flow _process is null if End is reached before Update, as
-                        // after DeviceNotFound, and HasExited then throws.
+                        // after DeviceNotFound; SafeDestroy then skips it.
                         SafeDestroy(_process);
                         break;
 
