@@ -90,6 +90,13 @@ namespace LanmeLin.Tests
                 Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-v", "CYPD4236_CY", "04B4").Code);
                 run.Device("1-1", "04B4", "521A", "00", "0100");
                 Assert.Equal(ReturnCode.Fail, run.Run("-u", "CYPD4236_CY", "04B4", "521A", "pd.bin").Code);
+
+                // A DMC block without its current-image line.
+                run.Tool("cypress/ezpd_dockupdatefw.exe", "printf 'DMC\\r\\nApplication Version   : 0100\\r\\n'");
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "CYPD3125", "04B4", "521A").Code);
+
+                run.RemoveTool("cypress/ezpd_dockupdatefw.exe");
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "CYPD3125", "04B4", "521A").Code);
             }
         }
     }

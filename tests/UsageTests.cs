@@ -27,6 +27,8 @@ namespace LanmeLin.Tests
                 var help = run.Run("-h");
                 Assert.Equal(ReturnCode.Help, help.Code);
                 Assert.Contains("Usage:", help.Output);
+                // The argument line shows every argument and ends before the usage text.
+                Assert.Contains("Argument = -h \r\nUsage:", help.Output);
 
                 var unknown = run.Run("-v", "NOSUCHCHIP", "1", "2");
                 Assert.Equal(ReturnCode.ChipNotSupport, unknown.Code);

@@ -54,11 +54,59 @@ namespace LanmeLin.Tests
         {
             using (RunFolder run = Chain())
             {
-                // Only the image name x.bin skips a hub.
                 var result = run.Run("-u", "COLLECTION_VIA", Root + ",image=x.bin", Second + ",image=h2.bin");
                 Assert.Equal(ReturnCode.Success, result.Code);
                 Assert.Contains("NO.1HUBWantUpdateBinFile=x.bin", run.ToolFile("via_1/Setting.ini"));
                 Assert.Contains("[VL822][1] update skipped", result.Output);
+            }
+
+            // A hub given no image= at all is skipped the same way.
+            using (RunFolder run = Chain())
+            {
+                var result = run.Run("-u", "COLLECTION_VIA", Root, Second + ",image=h2.bin");
+                Assert.Equal(ReturnCode.Success, result.Code);
+                Assert.Contains("[VL822][1] update skipped", result.Output);
+            }
+        }
+
+        [Fact]
+        public void TwoHubsMayShareAnImage()
+        {
+            using (RunFolder run = Chain())
+            {
+                var result = run.Run("-u", "COLLECTION_VIA", Root + ",image=h2.bin", Second + ",image=h2.bin");
+                Assert.Equal(ReturnCode.Success, result.Code);
+                Assert.Contains("[VL822][1] update success", result.Output);
+                Assert.Contains("[VL817][2] update success", result.Output);
+            }
+        }
+
+        [Fact]
+        public void ToolThatFailsToRunOrToReport()
+        {
+            using (RunFolder run = Chain())
+            {
+                // A tool that ends well but writes no Result.txt.
+                run.Tool("via_1/HUBIspTool.exe", "exit 0");
+                Assert.Equal(ReturnCode.Fail, run.RunWithin(30, "-u", "COLLECTION_VIA", Root + ",image=h1.bin"));
+
+                run.RemoveTool("via_1/HUBIspTool.exe");
+                Assert.Equal(ReturnCode.Fail, run.Run("-u", "COLLECTION_VIA", Root + ",image=h1.bin").Code);
+            }
+        }
+
+        [Fact]
+        public void ToolStillEndingAfterItsOutputIsRead()
+        {
+            using (RunFolder run = Chain())
+            {
+                run.Tool("via_1/HUBIspTool.exe",
+                    "printf 'return code=0\\r\\nHub[1] update success\\r\\n' > Result.txt\n" +
+                    "printf 'Hub[1] update success devID:21092822,\\r\\n' > debug_UI.log\n" +
+                    "exec 1>&-\nsleep 2");
+                var result = run.Run("-u", "COLLECTION_VIA", Root + ",image=h1.bin");
+                Assert.Equal(ReturnCode.Success, result.Code);
+                Assert.Contains("[VL822][1] update success", result.Output);
             }
         }
 

@@ -100,6 +100,8 @@ namespace LanmeLin.Tests
                 Assert.Equal(ReturnCode.DeviceNotFound, run.Run("-v", "VL817-Q7_OLD", "2109", "0817").Code);
                 Assert.Equal(ReturnCode.DeviceNotFound, run.Run("-u", "VL817-Q7_OLD", "2109", "0817", "T1", "hub.bin").Code);
                 Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-v", "VL105_VIA_OLD", "2109").Code);
+                Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-u", "VL817-Q7_OLD", "2109", "0817", "T1").Code);
+                Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-u", "VL105_VIA_OLD", "2109", "0817", "T1", "hub.bin").Code);
             }
         }
     }

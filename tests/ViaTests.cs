@@ -29,6 +29,7 @@ namespace LanmeLin.Tests
                 run.Device("1-1", "2109", "0817", "00", "9013");
                 Assert.Equal(ReturnCode.DeviceNotFound, run.Run("-v", "VL817-Q7", "2109", "0817").Code);
                 Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-v", "VL817-Q7", "2109").Code);
+                Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-u", "VL817-Q7", "2109", "0817", "T1").Code);
             }
         }
 
@@ -67,6 +68,16 @@ namespace LanmeLin.Tests
                 // A missing image makes the copy throw, which is reported as an argument mismatch.
                 Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-u", "VL817-Q7", "2109", "0817", "T1", "none.bin").Code);
                 Assert.Equal(ReturnCode.Fail, run.Run("-u", "VL817-Q7", "2109", "0817", "T1", "empty.bin").Code);
+            }
+        }
+
+        [Fact]
+        public void UpdateFailsWithoutTheFlasher()
+        {
+            using (RunFolder run = new RunFolder())
+            {
+                run.Hub("1-1", "2109", "0817", "9013").Image("hub.bin").RemoveTool("via/VLIHubWinUSBConsoleTool.exe");
+                Assert.Equal(ReturnCode.Fail, run.Run("-u", "VL817-Q7", "2109", "0817", "T1", "hub.bin").Code);
             }
         }
     }

@@ -83,15 +83,14 @@ namespace DebugMessage
             string dayInfo = string.Format("{0} : ", TD);
             StringBuilder data = new StringBuilder(dayInfo);
             data.Append(message);
+            foreach (string dataSting in subMessage)
+                data.Append(dataSting+" ");
+            data.Append("\r\n");
             if (_enable)
             {
-                foreach (string dataSting in subMessage)
-                    data.Append(dataSting+" ");
-                data.Append("\r\n");
                 File.AppendAllText(_filePath, data.ToString());
             }           
-            // The console gets the message without the timestamp; sub-messages are appended only
-            // when logging is on.
+            // The console gets the message and its sub-messages without the timestamp.
             Console.Write(data.Remove(0, dayInfo.Length));
         }
 
@@ -99,16 +98,15 @@ namespace DebugMessage
         {
             DateTime TD = DateTime.Now;        
             StringBuilder data = new StringBuilder(string.Format("{0} : ", TD));
+            foreach (string dataSting in message)
+                data.Append(dataSting+ " ");
 
             if (_enable)
             {
-                foreach (string dataSting in message)
-                    data.Append(dataSting+ " ");
                 data.Append("\r\n");
                 File.AppendAllText(_filePath, data.ToString());
             }
-            // The console line starts with the timestamp, and the parts appear only when file
-            // logging is on.
+            // The console line starts with the timestamp, followed by the parts.
             Console.WriteLine(data);
         }
     }

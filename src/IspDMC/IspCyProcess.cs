@@ -172,11 +172,18 @@ namespace IspDMC
                     }
 
                 }
+                // The tool may close its output a moment before it ends; its exit code exists
+                // only once it has ended.
+                _process.WaitForExit();
 
             }
             catch (Exception ex)
             {
                 DebugMessage.DebugMsg.WriteLine(ex.ToString());
+                // The tool did not start or its output was not logged: a failure to every caller,
+                // and no process for SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
 
             return _process.ExitCode;
@@ -274,7 +281,7 @@ namespace IspDMC
         /// Reports the version of the image the chip is running. It finds "DMC", then the "Current
         /// image" line after it, and takes that line's value, for example "FW2". It then finds the
         /// next occurrence of that value after the line and reads the "Application Version" line
-        /// that follows it. Returns Fail only when "DMC" is absent.
+        /// that follows it. Returns Fail when "DMC", either label or the end of its line is absent.
         /// </summary>
         private Status ReadDmcResultParser(string result)
         {
@@ -291,6 +298,8 @@ namespace IspDMC
                 index = result.IndexOf(tagDev, index + 1);
 
                 int indexF = result.IndexOf(tagisF, index + 1);
+                if (-1 == index || -1 == indexF)
+                    return ret;
                 // tagDev now holds the current image name, not a tag.
                 tagDev = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
 
@@ -302,6 +311,8 @@ namespace IspDMC
                 index = result.IndexOf(tagDev, index + 1);
 
                 indexF = result.IndexOf(tagisF, index + 1);
+                if (-1 == index || -1 == indexF)
+                    return ret;
                 string ver = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
                 ver = ver.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
@@ -402,7 +413,8 @@ namespace IspDMC
         }
         /// <summary>
         /// Same arguments as the read methods, plus args[4], the image file name, taken from the
-        /// "image" folder next to the current directory.
+        /// "image" folder next to the current directory. Any other count returns
+        /// ArgumnetsMismatch.
         /// </summary>
         public int UpdateDmcStart(string[] args)
         {
@@ -425,6 +437,10 @@ namespace IspDMC
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateDmcState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }
@@ -572,6 +588,8 @@ namespace IspDMC
                 index = result.IndexOf(tagDev, index + 1);
 
                 int indexF = result.IndexOf(tagisF, index + 1);
+                if (-1 == index || -1 == indexF)
+                    return ret;
                 tagDev = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
 
                 index = result.IndexOf(tagDev, indexF + 1);
@@ -580,6 +598,8 @@ namespace IspDMC
                 index = result.IndexOf(tagDev, index + 1);
 
                 indexF = result.IndexOf(tagisF, index + 1);
+                if (-1 == index || -1 == indexF)
+                    return ret;
                 string ver = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
                 ver = ver.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
@@ -690,6 +710,10 @@ namespace IspDMC
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateCCG4State();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }

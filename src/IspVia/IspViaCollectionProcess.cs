@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DebugMessage;
 using IniFileParser;
@@ -95,7 +96,8 @@ namespace IspVia
         private void CopyFiletoToolPath(string file, string destPath)
         {
             DebugMsg.WriteLine($"Copy {file} to {destPath}");
-            File.Copy(file, destPath);
+            // Two hubs may name the same image, so the second copy overwrites the first.
+            File.Copy(file, destPath, true);
         }
 
         /// <summary>
@@ -121,8 +123,7 @@ namespace IspVia
                 _process.StartInfo.CreateNoWindow = false;
                 _process.Start();
                 // Waits at most _processTimeOutSeconds (1 s), then goes on even if the tool is
-                // still running. ExitCode then throws InvalidOperationException, and that throw is
-                // outside the try.
+                // still running.
                 _process.WaitForExit(_processTimeOutSeconds * 1000);
 
 
@@ -131,6 +132,9 @@ namespace IspVia
                     // ReadToEnd blocks until the tool closes its output, so when output is
                     // redirected this is where the real wait happens.
                     var output = _process.StandardOutput.ReadToEnd();
+                    // The tool may close its output a moment before it ends; its exit code, and
+                    // for an update its Result.txt, are there only once it has ended.
+                    _process.WaitForExit();
 
                     // NUL characters are stripped so the appended log stays plain text for the
                     // later IndexOf and Substring parsing.
@@ -153,10 +157,11 @@ namespace IspVia
             catch (Exception e)
             {
                 DebugMsg.WriteLine(e.ToString());
+                // The tool did not start, or its Result.txt could not be read: no caller takes -1
+                // as success.
+                return -1;
             }
 
-            // When Start fails, _process still holds the new, never-started Process, so reading
-            // ExitCode throws.
             return _process.ExitCode;
         }
 
@@ -240,9 +245,8 @@ namespace IspVia
 
                 var number = $"NO.{++hubNum}HUBWantUpdateBinFile";
 
-                // A hub without an image still gets the placeholder "x.bin" in the tool's
-                // settings. UpdateHubStart skips copying only when Image is literally "x.bin", so
-                // an empty Image reaches the copy with a directory path.
+                // A hub without an image gets the placeholder "x.bin" in the tool's settings, and
+                // UpdateHubStart copies nothing for it.
                 if (hubInfo.Image == "" || hubInfo.Image == null)
                     iniParser.SetValue("HUBModule", number, "x.bin");
                 else
@@ -321,9 +325,9 @@ namespace IspVia
         private void ArgParser(string[] argArray)
         {
             DebugMsg.WriteLine("IspViaCollectionProcess ArgParser");
-            foreach (var value in argArray)
-                if (!value.Contains("-v") && !value.Contains("-u") && !value.Contains("COLLECTION_VIA")) 
-                    DataParser(value);
+            // args[0] is the command word and args[1] the chip name; every later argument is a hub.
+            foreach (var value in argArray.Skip(2))
+                DataParser(value);
         }
 
         public int ReadHubVersionStart(string[] args)
@@ -431,9 +435,9 @@ namespace IspVia
             foreach (var hubInfo in _hubInfoList)
             {
                 // Images are copied from "image" under the current directory into the tool's
-                // Binfile folder. File.Copy throws if the source is missing. The folder was
-                // emptied of *.bin first, so a repeated image name also throws on the second copy.
-                if (hubInfo.Image == "x.bin") continue;
+                // Binfile folder. File.Copy throws if the source is missing. A hub without an
+                // image is left out, like one given "x.bin".
+                if (hubInfo.Image == "x.bin" || string.IsNullOrEmpty(hubInfo.Image)) continue;
 
                 _sourceImagePath =
                     Path.Combine(Environment.CurrentDirectory, "image", hubInfo.Image);

@@ -94,7 +94,7 @@ namespace IspVia
         private string _updateLogPath = "";
         /// <summary>
         /// Stays at Fail until an entry point or a state machine sets it. An unmatched argument
-        /// count in UpdatePdStart returns whatever value the last run left here.
+        /// count sets ArgumnetsMismatch.
         /// </summary>
         private Status _status = Status.Fail;
         /// <summary>
@@ -197,24 +197,29 @@ namespace IspVia
                         File.AppendAllText(_updateLogPath, result);
                     }
                 }
+                // The tool may close stdout a moment before it ends; its exit code exists only
+                // once it has ended.
+                _process.WaitForExit();
             }
             catch (Exception e)
             {
                 DebugMsg.WriteLine(e.ToString());
+                // The tool did not start or its output was not logged: no caller takes -1 as
+                // success, and SafeDestroy has no process to ask about.
+                _process = null;
+                return -1;
             }
-            // If Start threw, ExitCode throws here outside the try block, and the exception
-            // propagates to the state machine.
             return _process.ExitCode;
         }
 
         /// <summary>
-        /// Disposes the Process object only while the tool is still running. A process that has
-        /// already exited is left as it is. Dispose frees the handle but does not end the child
-        /// process.
+        /// Disposes the Process object only while the tool is still running. A null process, or
+        /// one that has already exited, is left as it is. Dispose frees the handle but does not
+        /// end the child process.
         /// </summary>
         private void SafeDestroy(Process process)
         {
-            if (!process.HasExited)
+            if (process != null && !process.HasExited)
             {
                 DebugMsg.WriteLine("Process {0} Destroy ", _toolName);
                 process.Dispose();
@@ -435,8 +440,8 @@ namespace IspVia
         /// <summary>
         /// Flashes the hub. Eight args add a PD image and a memory-share flag: args[4] is the
         /// layer, args[5] the hub image, args[6] the PD image and args[7] the share flag. Six args
-        /// flash the hub alone, with sharing forced to "0". Any other count returns the previous
-        /// _status unchanged, with no work done.
+        /// flash the hub alone, with sharing forced to "0". Any other count returns
+        /// ArgumnetsMismatch, with no work done.
         /// </summary>
         public int UpdateHubStart(string[] args)
         {
@@ -494,6 +499,10 @@ namespace IspVia
                 DeleteAllFile(Directory.GetFiles(_workingDirectory + "\\Bin", _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateHubState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }
@@ -616,8 +625,8 @@ namespace IspVia
                         DebugMsg.WriteLine("UpdateHubState = {0}", ProcessState.End);
                         _isStart = false;
                         TimerStop();
-                        // _process can be null if the run ended before any tool was started in
-                        // this instance, and SafeDestroy would then throw.
+                        // _process is null if the last tool did not start; SafeDestroy then
+                        // skips it.
                         SafeDestroy(_process);
                         break;
                     case ProcessState.Timeout:
@@ -785,7 +794,7 @@ namespace IspVia
         /// <summary>
         /// Flashes the PD controller together with the hub image; it needs exactly eight args, laid
         /// out as in UpdateHubStart. It uses the same "/U" switch, with the PD image placed in
-        /// VL10x_Bin. Any other count returns the previous _status.
+        /// VL10x_Bin. Any other count returns ArgumnetsMismatch.
         /// </summary>
         public int UpdatePdStart(string[] args)
         {
@@ -815,6 +824,10 @@ namespace IspVia
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 CopyFiletoToolPath(_sourcePdImagePath, _destPdImagePath);
                 _status = UpdatePdState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }

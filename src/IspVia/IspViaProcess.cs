@@ -171,10 +171,17 @@ namespace IspVia
                     else if (state == ProcessState.Update)
                         File.AppendAllText(_updateLogPath, s);
                 }
+                // The flasher may close its output a moment before it ends; its exit code exists
+                // only once it has ended.
+                _process.WaitForExit();
             }
             catch (Exception e)
             {
                 DebugMsg.WriteLine(e.ToString());
+                // The flasher did not start or its output was not logged: a failure to the caller,
+                // and no process for SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
 
             // The update flow treats exit code 1 as a completed flash and any other code as a
@@ -421,11 +428,12 @@ namespace IspVia
         /// Fail  1
         /// Timeout  2
         /// DeviceNotFound  3
+        /// ArgumnetsMismatch  4
         /// </returns>
         public int UpdateHubStart(string[] args)
         {
-            // Needs exactly six entries; otherwise _status keeps its last value, Fail on a new
-            // instance, and nothing is touched.
+            // Needs exactly six entries; otherwise ArgumnetsMismatch is returned and nothing is
+            // touched.
             if (args.Length == 6)
             {
                 DebugMsg.WriteLine("IspViaProcess UpdateHubStart Data Initialization");
@@ -453,6 +461,10 @@ namespace IspVia
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateHubState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
             return (int) _status;
         }
