@@ -58,6 +58,22 @@ namespace LanmeLin.Tests
                 run.Device("1-1", "2E3C", "5750", "00", "0210");
                 Assert.Equal(ReturnCode.Fail, run.Run("-u", "AT32F415", "2E3C", "5750", "mcu.bin").Code);
                 Assert.Equal(ReturnCode.Fail, run.Run("-u", "AT32F415KBU7-4", "2E3C", "5750", "mcu.bin").Code);
+
+                run.RemoveTool("at32/EHDCCCv4_UpdateTool.exe").RemoveTool("at32_1/FW_UPDATE.exe");
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "AT32F415", "2E3C", "5750").Code);
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "AT32F415KBU7-4", "2E3C", "5750").Code);
+            }
+        }
+
+        [Fact]
+        public void ToolStillEndingAfterItsOutputIsRead()
+        {
+            using (RunFolder run = Dock())
+            {
+                run.Tool("at32/EHDCCCv4_UpdateTool.exe", "printf 'MCU App Code: 0210\\r\\r\\n'\nexec 1>&-\nsleep 2");
+                var result = run.Run("-v", "AT32F415", "2E3C", "5750");
+                Assert.Equal(ReturnCode.Success, result.Code);
+                Assert.Contains("[AT32F415] Version=0210", result.Output);
             }
         }
     }

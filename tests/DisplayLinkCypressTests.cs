@@ -45,6 +45,25 @@ namespace LanmeLin.Tests
                 Assert.Equal(ReturnCode.DeviceNotFound, run.Run("-v", "DL6950", "17E9", "6006").Code);
                 run.Device("1-1", "17E9", "6006", "ef", "3106");
                 Assert.Equal(ReturnCode.Fail, run.Run("-u", "DL6950", "17E9", "6006", "fw.spkg").Code);
+                Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-v", "DL6950", "17E9").Code);
+
+                // A version line that does not end.
+                run.Tool("displaylink/dl_mfg_test.exe", "[ \"$1\" = info ] && printf 'Backup FW Version: 3106'\nexit 0");
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "DL6950", "17E9", "6006").Code);
+
+                run.RemoveTool("displaylink/dl_mfg_test.exe");
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "DL6950", "17E9", "6006").Code);
+            }
+        }
+
+        [Fact]
+        public void DisplayLinkThatDoesNotComeBackAfterMttTimesOut()
+        {
+            using (RunFolder run = new RunFolder())
+            {
+                run.Device("1-1", "17E9", "6006", "ef", "3106");
+                run.Tool("displaylink/dl_mfg_test.exe", "[ \"$1\" = mtt ] && rm -r \"$USBLIB_DEVICES/1-1\"\nexit 0");
+                Assert.Equal(ReturnCode.Timeout, run.RunWithin(200, "-v", "DL6950", "17E9", "6006"));
             }
         }
 

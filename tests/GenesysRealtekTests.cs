@@ -51,6 +51,13 @@ namespace LanmeLin.Tests
                 Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-v", "TPS65987D_GL", "05E3").Code);
                 run.Hub("1-1", "05E3", "0610", "6060");
                 Assert.Equal(ReturnCode.Fail, run.Run("-u", "GL3523", "05E3", "0610", "T2", "hub.bin").Code);
+
+                // A tool that closes its output and then takes its time to end.
+                run.Tool("genesys/GLHubUpdateToolCli.exe", "[ \"$1\" = /va ] && printf '[PD](6060)\\r\\n' && exec 1>&- && sleep 2\nexit 0");
+                Assert.Equal(ReturnCode.Success, run.Run("-v", "TPS65987D_GL", "05E3", "0610").Code);
+
+                run.RemoveTool("genesys/GLHubUpdateToolCli.exe");
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "TPS65987D_GL", "05E3", "0610").Code);
             }
         }
 

@@ -41,8 +41,8 @@ namespace IspAT32F415
         string _updateLogPath = "";
 
         /// <summary>
-        /// Fail is the starting value, so a five-argument entry point that is called with the wrong
-        /// count returns Fail, not ArgumnetsMismatch.
+        /// Fail is the starting value; every entry point called with the wrong count sets
+        /// ArgumnetsMismatch.
         /// </summary>
         Status _status = Status.Fail;
         ProcessState _processState;
@@ -183,10 +183,17 @@ namespace IspAT32F415
                         File.AppendAllText(_updateLogPath, result);
                     }
                 }
+                // The updater may close its output a moment before it ends; its exit code exists
+                // only once it has ended.
+                _process.WaitForExit();
             }
             catch(Exception e)
             {
                 DebugMessage.DebugMsg.WriteLine(e.ToString());
+                // The updater did not start or its output was not logged: a failure to every
+                // caller, and no process for SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
             return _process.ExitCode;
         }
@@ -272,8 +279,8 @@ namespace IspAT32F415
         }
 
         /// <summary>
-        /// Success only needs the "MCU App Code:" marker; the version is the trimmed text up to the
-        /// next CR CR LF. For "MCU App Code: 1.2\r\r\n", fw becomes "1.2".
+        /// Success needs the "MCU App Code:" marker and a CR CR LF after it; the version is the
+        /// trimmed text between them. For "MCU App Code: 1.2\r\r\n", fw becomes "1.2".
         /// </summary>
         private Status ReadMucResultParser(string result)
         {
@@ -283,9 +290,10 @@ namespace IspAT32F415
             if (-1 != result.IndexOf(startString, 0))
             {
                 int startPosition = result.IndexOf(startString, 0);
-                // When no CR CR LF follows the marker, endPosition is -1, the Substring length is
-                // negative, and it throws.
+                // When no CR CR LF follows the marker, the result is Fail.
                 int endPosition = result.IndexOf(endString, startPosition + 1);
+                if (-1 == endPosition)
+                    return parserResult;
                 string fw = result.Substring(startPosition + startString.Length, (endPosition - (startPosition + startString.Length)));
                 fw = fw.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
@@ -296,8 +304,8 @@ namespace IspAT32F415
         }
 
         /// <summary>
-        /// Nothing in this method starts the watchdog timer, so Wait keeps polling the log file,
-        /// even when the tool wrote nothing, until the state changes.
+        /// Nothing in this method starts the watchdog timer; Wait is reached only after
+        /// CreateProcess has written the log, even when the tool printed nothing.
         /// </summary>
         private Status ReadMcuState()
         {
@@ -416,6 +424,10 @@ namespace IspAT32F415
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateMcuState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }
@@ -555,7 +567,7 @@ namespace IspAT32F415
         }
 
         /// <summary>
-        /// Same extraction as the MCU parser, keyed on "CCG AP version = ", with the same throw
+        /// Same extraction as the MCU parser, keyed on "CCG AP version = ", with the same Fail
         /// when no CR CR LF follows.
         /// </summary>
         private Status ReadCGG4ResultParser(string result)
@@ -567,6 +579,8 @@ namespace IspAT32F415
             {
                 int startPosition = result.IndexOf(startString, 0);
                 int endPosition = result.IndexOf(endString, startPosition + 1);
+                if (-1 == endPosition)
+                    return parserResult;
                 string fw = result.Substring(startPosition + startString.Length, (endPosition - (startPosition + startString.Length)));
                 fw = fw.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
@@ -686,6 +700,10 @@ namespace IspAT32F415
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateCCG4State();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }

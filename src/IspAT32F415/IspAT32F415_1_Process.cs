@@ -215,11 +215,17 @@ namespace IspAT32F415
                         File.AppendAllText(_updateLogPath, result);
                     }
                 }
+                // The tool may close its output a moment before it ends; its exit code exists only
+                // once it has ended.
+                _process.WaitForExit();
 
             }
             catch (Exception e)
             {
                 WriteLine(e.ToString());
+                // The tool did not start or its output was not logged: no caller takes -1 as
+                // success.
+                return -1;
             }
             return _process.ExitCode;
         }
@@ -323,8 +329,8 @@ namespace IspAT32F415
         /// <summary>
         /// Reads the controller version. It finds "Component Device 0:", then the next "Active
         /// image:", takes the text up to ")" as the image name, and returns the text after
-        /// "&lt;name&gt; ver: " up to the end of the line. Returns Fail only when "Component Device
-        /// 0:" is absent.
+        /// "&lt;name&gt; ver: " up to the end of the line. Returns Fail when "Component Device 0:",
+        /// a label or a line end is absent.
         /// </summary>
         private Status ReadMucResultParser(string result)
         {
@@ -341,6 +347,8 @@ namespace IspAT32F415
                 target = "Active image:";
                 indexStart = result.IndexOf(target, indexStart + 1);
                 indexEnd = result.IndexOf(")", indexStart + 1);
+                if (-1 == indexStart || -1 == indexEnd)
+                    return status;
 
                 // For example, "Active image: primary)" gives " primary" with its leading space
                 // kept, so the next search looks for " primary ver: ".
@@ -351,6 +359,8 @@ namespace IspAT32F415
                 indexStart = result.IndexOf(target, indexStart + 1);
                 // The version line must end in CRLF. A bare LF would not match "\r\n".
                 indexEnd = result.IndexOf(target1, indexStart + 1);
+                if (-1 == indexStart || -1 == indexEnd)
+                    return status;
                 readResult = result.Substring(indexStart + target.Length, indexEnd - (indexStart + target.Length));
                 readResult = readResult.Trim();
                 WriteLine(result);
@@ -456,8 +466,7 @@ namespace IspAT32F415
         /// <summary>
         /// Expects exactly 5 args: chip name, VID, PID and the image file name, which is looked up
         /// under "image" in the current directory. With any other count nothing runs and the method
-        /// returns the _status left from the previous call on this instance, which is Fail on a new
-        /// instance.
+        /// returns ArgumnetsMismatch.
         /// </summary>
         public int UpdateMcuStart(string[] args)
         {
@@ -487,6 +496,10 @@ namespace IspAT32F415
 
                 _status = UpdateMcuState();
 
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
 
@@ -636,8 +649,8 @@ namespace IspAT32F415
 
         /// <summary>
         /// Finds "CCG4", then its "Active image:" name up to ")", and returns the text after the
-        /// next "Application version      :" up to CRLF. The label's run of spaces must match the
-        /// tool's output exactly.
+        /// next "Application version      :" up to CRLF, else Fail. The label's run of spaces must
+        /// match the tool's output exactly.
         /// </summary>
         private Status ReadCGG4ResultParser(string result)
         {
@@ -655,6 +668,8 @@ namespace IspAT32F415
                 target = "Active image:";
                 indexStart = result.IndexOf(target, indexStart + 1);
                 indexEnd = result.IndexOf(")", indexStart + 1);
+                if (-1 == indexStart || -1 == indexEnd)
+                    return status;
 
                 target = result.Substring(indexStart + target.Length, indexEnd - (indexStart + target.Length));
 
@@ -665,6 +680,8 @@ namespace IspAT32F415
                 target = "Application version      :";
                 indexStart = result.IndexOf(target, indexStart + 1);
                 indexEnd = result.IndexOf(target1, indexStart + 1);
+                if (-1 == indexStart || -1 == indexEnd)
+                    return status;
                 readResult = result.Substring(indexStart + target.Length, indexEnd - (indexStart + target.Length));
                 readResult = readResult.Trim();
                 WriteLine(result);
@@ -788,6 +805,10 @@ namespace IspAT32F415
 
                 _status = UpdateCCG4State();
 
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
 
@@ -935,7 +956,7 @@ namespace IspAT32F415
         /// <summary>
         /// Uses the part of the chip name before the first '_' as the section marker. For example,
         /// "MST_HUB" gives "MST". The method returns the text after the next "Application ver:" up
-        /// to CRLF. A chip name with no '_' is used whole.
+        /// to CRLF, else Fail. A chip name with no '_' is used whole.
         /// </summary>
         private Status ReadMstResultParser(string result)
         {
@@ -955,6 +976,8 @@ namespace IspAT32F415
                 indexStart = result.IndexOf(target, indexStart + 1);
 
                 indexEnd = result.IndexOf(target1, indexStart + 1);
+                if (-1 == indexStart || -1 == indexEnd)
+                    return status;
 
                 readResult = result.Substring(indexStart + target.Length, indexEnd - (indexStart + target.Length));
                 readResult = readResult.Trim();
@@ -1078,6 +1101,10 @@ namespace IspAT32F415
 
                 _status = UpdateMstState();
 
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
 

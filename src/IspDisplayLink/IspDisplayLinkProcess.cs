@@ -36,8 +36,8 @@ namespace IspDisplayLink
 
         private ProcessState _processState;
         /// <summary>
-        /// Both public entry points return this value unchanged when the argument count does not
-        /// match, so a wrong call reports Fail on a new instance.
+        /// Both public entry points set ArgumnetsMismatch here when the argument count does not
+        /// match.
         /// </summary>
         private Status _status = Status.Fail;
         private Process _process;
@@ -196,12 +196,18 @@ namespace IspDisplayLink
                         File.AppendAllText(_updateLogPath, outData);
                     }
                 }
+                // The utility may close its output a moment before it ends; its exit code exists
+                // only once it has ended.
+                _process.WaitForExit();
 
             }
             catch (Exception e)
             {
                 DebugMsg.WriteLine(e.ToString());
-
+                // The utility did not start or its output was not logged: a failure to every
+                // caller, and no process for SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
             return _process.ExitCode;
         }
@@ -284,6 +290,10 @@ namespace IspDisplayLink
 
                 _status = ReadState();
             }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
+            }
 
             return (int)_status;
         }
@@ -306,6 +316,8 @@ namespace IspDisplayLink
                 // The search starts after the head, so the CRLF taken is the first one that ends
                 // the version line.
                 int tailPosition = result.IndexOf(_versionTailSearch, headPosition + 1);
+                if (-1 == tailPosition)
+                    return status;
                 string rightstrOfQVersion = result.Substring(headPosition + _versionHeadSearch.Length, tailPosition - (headPosition + _versionHeadSearch.Length));
                 rightstrOfQVersion = rightstrOfQVersion.Trim();
                 DebugMsg.WriteLine(result);
@@ -361,6 +373,7 @@ namespace IspDisplayLink
                         {
                             _processState = ProcessState.WaitMtt;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -371,7 +384,7 @@ namespace IspDisplayLink
                         break;
                     // After mtt the device is polled once per second. The machine stays in this
                     // state until the device shows up again, then waits one more second before the
-                    // next command.
+                    // next command; if it does not show up, the timer ends the wait in Timeout.
                     case ProcessState.WaitMtt:
                         Thread.Sleep(_sleepTime);
                         DebugMsg.WriteLine("ReadState = {0}", ProcessState.WaitMtt);
@@ -379,6 +392,7 @@ namespace IspDisplayLink
                         if (Devices.Exists(x => x.DeviceInstanceID.Contains(_vidPid)))
                         {
                             DebugMsg.WriteLine("Device Found = {0}", _vidPid);
+                            TimerStop();
                             _processState = ProcessState.ReadVersion;
                             Thread.Sleep(_sleepTime);
                         }
@@ -438,6 +452,7 @@ namespace IspDisplayLink
                         break;
                     case ProcessState.Timeout:
                         DebugMsg.WriteLine("ReadState = {0}", ProcessState.Timeout);
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
@@ -482,6 +497,10 @@ namespace IspDisplayLink
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
 
                 _status = UpdateState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
             return (int)_status;
@@ -537,6 +556,7 @@ namespace IspDisplayLink
                         {
                             _processState = ProcessState.WaitMtt;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -552,6 +572,7 @@ namespace IspDisplayLink
                         if (Devices.Exists(x => x.DeviceInstanceID.Contains(_vidPid)))
                         {
                             DebugMsg.WriteLine("Device Found = {0}", _vidPid);
+                            TimerStop();
                             _processState = ProcessState.Update;
                             Thread.Sleep(_sleepTime);
                         }
@@ -640,6 +661,7 @@ namespace IspDisplayLink
                         break;
                     case ProcessState.Timeout:
                         DebugMsg.WriteLine("UpdateState = {0}", ProcessState.Timeout);
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);

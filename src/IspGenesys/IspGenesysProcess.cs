@@ -178,19 +178,23 @@ namespace IspGenesys
                     }
                     
                 }
-               
+                // The tool may close its output a moment before it ends; its exit code exists only
+                // once it has ended.
+                _process.WaitForExit();
 
             }
             catch (Exception e)
             {
                 // Write error
                 DebugMsg.WriteLine(e.ToString());
+                _process = null;
             }
             finally
             {
                 // The exit code is taken in finally so a status is returned even when a step above
-                // threw.
-                exitCode = _process.ExitCode;
+                // threw: -1, which no caller takes as success, when the tool did not start or its
+                // output was not logged.
+                exitCode = _process != null ? _process.ExitCode : -1;
 
             }
             
@@ -436,10 +440,13 @@ namespace IspGenesys
                 _status = UpdateHubState();
 
             }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
+            }
 
 
-            // On an argument-count mismatch nothing runs and the current _status is returned,
-            // which is Fail on a new instance.
+            // On an argument-count mismatch nothing runs and ArgumnetsMismatch is returned.
             return (int)_status;
         }
 
@@ -874,6 +881,10 @@ namespace IspGenesys
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdatePdState();
 
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
 
