@@ -105,6 +105,21 @@ namespace LanmeLin.Tests
                 Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-v", "RTS5452E_RTK", "0BDA", "5411").Code);
                 run.Hub("1-1", "0BDA", "5411", "0141");
                 Assert.Equal(ReturnCode.Fail, run.Run("-u", "RTS5411T", "0BDA", "5411", "T2", "hub.bin").Code);
+                Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-u", "RTS5411T", "0BDA", "5411", "T2").Code);
+                Assert.Equal(ReturnCode.ArgumnetsMismatch, run.Run("-u", "RTS5452E_RTK", "0BDA", "5411", "T1", "3A").Code);
+
+                run.RemoveTool("realtek/RHC.exe");
+                Assert.Equal(ReturnCode.Fail, run.Run("-v", "RTS5452E_RTK", "0BDA", "5411", "T1", "3A").Code);
+            }
+        }
+
+        [Fact]
+        public void RealtekPdToolThatWritesNoLogTimesOut()
+        {
+            using (RunFolder run = new RunFolder())
+            {
+                run.Hub("1-1", "0BDA", "5411", "0141").Tool("realtek/RHC.exe", "exit 0");
+                Assert.Equal(ReturnCode.Timeout, run.RunWithin(120, "-v", "RTS5452E_RTK", "0BDA", "5411", "T1", "3A"));
             }
         }
     }

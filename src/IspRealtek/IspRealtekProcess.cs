@@ -57,8 +57,8 @@ namespace IspRealtek
         }
 
         /// <summary>
-        /// This is shared by every entry point and only overwritten on the paths that assign it, so
-        /// a call can return a value left over from an earlier call.
+        /// This is shared by every entry point, and each entry point assigns it, ArgumnetsMismatch on
+        /// a wrong argument count.
         /// </summary>
         private Status _status = Status.Fail;
 
@@ -155,9 +155,11 @@ namespace IspRealtek
             catch (Exception e)
             {
                 DebugMessage.DebugMsg.WriteLine(e.ToString());
+                // The tool did not start: a failure to every caller, and no process for
+                // SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
-            // If Start throws, the exception is only logged. Reading ExitCode on a process that
-            // never started then throws out of this method.
             return _process.ExitCode;
         }
 
@@ -372,7 +374,7 @@ namespace IspRealtek
 
         /// <summary>
         /// args[4] is the level, with every "T" removed, and args[5] is the image file name. Any
-        /// other count returns _status unchanged.
+        /// other count returns ArgumnetsMismatch.
         /// </summary>
         public int UpdateHubStart(string[] args)
         {
@@ -401,6 +403,10 @@ namespace IspRealtek
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
 
                 _status = UpdateHubState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
             return (int)_status;
@@ -463,6 +469,7 @@ namespace IspRealtek
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -497,6 +504,7 @@ namespace IspRealtek
                         break;
                     case ProcessState.Timeout:
                         DebugMessage.DebugMsg.WriteLine("UpdateHubState = {0}", ProcessState.Timeout);
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
@@ -600,6 +608,7 @@ namespace IspRealtek
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -631,6 +640,7 @@ namespace IspRealtek
                         break;
                     case ProcessState.Timeout:
                         DebugMessage.DebugMsg.WriteLine("ReadPdState = {0}", ProcessState.Timeout);
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
@@ -647,7 +657,7 @@ namespace IspRealtek
 
         /// <summary>
         /// Expects seven arguments: args[5] is the slave address without a prefix and args[6] is
-        /// the image file name.
+        /// the image file name. Any other count returns ArgumnetsMismatch.
         /// </summary>
         public int UpdatePdStart(string[] args)
         {
@@ -678,6 +688,10 @@ namespace IspRealtek
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
 
                 _status = UpdatePdState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
             return (int)_status;
@@ -733,6 +747,7 @@ namespace IspRealtek
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -765,6 +780,7 @@ namespace IspRealtek
                         break;
                     case ProcessState.Timeout:
                         DebugMessage.DebugMsg.WriteLine("UpdatePdState = {0}", ProcessState.Timeout);
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);

@@ -131,11 +131,20 @@ namespace IspRealtekMst
                 _process.StartInfo.Arguments = command;
                 _process.StartInfo.CreateNoWindow = false;
                 _process.Start();
+                // Redirected output is read to its end, so the tool never blocks on a full pipe;
+                // the results come from the tool's own files.
+                if (isDataOutport == true)
+                {
+                    _process.StandardOutput.ReadToEnd();
+                }
                 _process.WaitForExit();
             }
             catch (Exception e)
             {
                 DebugMsg.WriteLine(e.ToString());
+                // The tool did not start: -1, and no process for SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
 
             // The exit code is read after the try block. The caller treats any value other than 0
@@ -234,8 +243,8 @@ namespace IspRealtekMst
         }
 
         /// <summary>
-        /// Success depends only on "FWVersion=0x" being present. The version text is logged, and
-        /// the caller receives only the status.
+        /// Success needs "FWVersion=0x" and "FWSubVersion=0x", each followed by CRLF. The version
+        /// text is logged, and the caller receives only the status.
         /// </summary>
         Status ReadResultParser(string result)
         {
@@ -252,6 +261,8 @@ namespace IspRealtekMst
                 // example, "FWVersion=0x12\r\n" gives "12". The log is expected to use Windows
                 // line endings.
                 int index2 = result.IndexOf(endTag1, index1 + 1);
+                if (-1 == index2)
+                    return status;
                 string ver = result.Substring(index1 + matched1.Length, index2 - (index1 + matched1.Length));
 
                 // Find FW SubVersion
@@ -261,6 +272,8 @@ namespace IspRealtekMst
                 // The subversion is found the same way, searching from the start of the log. The
                 // two fields can appear in either order.
                 int index4 = result.IndexOf(endTag2, index3 + 1);
+                if (-1 == index3 || -1 == index4)
+                    return status;
                 string subVer = result.Substring(index3 + matched2.Length, index4 - (index3 + matched2.Length));
 
                 // Merge Ver & subVer to All Ver
@@ -326,6 +339,7 @@ namespace IspRealtekMst
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -333,8 +347,9 @@ namespace IspRealtekMst
                             _processState = ProcessState.End;
                         }
                         break;
-                    // This state only moves on once the tool's log file exists. Until then the
-                    // loop keeps re-entering Wait with no delay between checks.
+                    // This state only moves on once the tool's log file exists, or the timer ends it
+                    // in Timeout. Until then the loop keeps re-entering Wait with no delay between
+                    // checks.
                     case ProcessState.Wait:
                         DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Wait.ToString());
                         if (File.Exists(_readLogPath) == true)
@@ -357,6 +372,7 @@ namespace IspRealtekMst
                         break;
                     case ProcessState.Timeout:
                         DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Timeout.ToString());
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
@@ -367,8 +383,8 @@ namespace IspRealtekMst
         }
 
         /// <summary>
-        /// Expects exactly six arguments, with args[5] the image file name under .\image. With any
-        /// other count, _status keeps its previous value, which starts as Fail.
+        /// Expects exactly six arguments, with args[5] the image file name under .\image. Any other
+        /// count returns ArgumnetsMismatch.
         /// </summary>
         public int UpdateMstStart(string[] args)
         {
@@ -396,6 +412,10 @@ namespace IspRealtekMst
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateMstState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
             return (int)_status;
@@ -470,6 +490,7 @@ namespace IspRealtekMst
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -478,7 +499,7 @@ namespace IspRealtekMst
                         }
                         break;
                     // This works like the read flow: it polls for IspResult.txt and stays in Wait
-                    // until the file appears.
+                    // until the file appears or the timer ends it in Timeout.
                     case ProcessState.Wait:
                         DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Wait.ToString());
                         if (File.Exists(_updateLogPath) == true)
@@ -501,6 +522,7 @@ namespace IspRealtekMst
                         break;
                     case ProcessState.Timeout:
                         DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Timeout.ToString());
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);

@@ -147,11 +147,20 @@ namespace IspRealtekMst
                 _process.StartInfo.Arguments = command;
                 _process.StartInfo.CreateNoWindow = false;      
                 _process.Start();
+                // Redirected output is read to its end, so the tool never blocks on a full pipe;
+                // the results come from the tool's own files.
+                if (isDataOutport)
+                {
+                    _process.StandardOutput.ReadToEnd();
+                }
                 _process.WaitForExit();
             }
             catch(Exception e)
             {
                 DebugMsg.WriteLine(e.ToString());
+                // The tool did not start: -1, and no process for SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
 
             return _process.ExitCode;
@@ -249,8 +258,8 @@ namespace IspRealtekMst
         }
 
         /// <summary>
-        /// Success needs both "FWReadResult=Success" and "FWVersion=0x". Each value runs from after
-        /// its key to the next "\r\n". For example, "FWVersion=0x12\r\nFWSubVersion=0x05\r\n" logs
+        /// Success needs "FWReadResult=Success", "FWVersion=0x" and "FWSubVersion=0x". Each value
+        /// runs from after its key to the next "\r\n". For example, "FWVersion=0x12\r\nFWSubVersion=0x05\r\n" logs
         /// the version as "12.05".
         /// </summary>
         private Status ReadResultParser(string result)
@@ -266,16 +275,20 @@ namespace IspRealtekMst
 
                 if (-1 != result.IndexOf(targetString, 0))
                 {
-                    // The slice assumes a "\r\n" follows the key. The sub-version key must also be
-                    // present for the same reason.
+                    // A "\r\n" must follow the key, and the sub-version key must be present with
+                    // its own "\r\n"; without them the result is Fail.
                     int startVersion = result.IndexOf(targetString, 0);
                     int endVersion = result.IndexOf(endString, startVersion + 1);
+                    if (-1 == endVersion)
+                        return status;
                     string version = result.Substring(startVersion + targetString.Length, endVersion - (startVersion + targetString.Length));
 
                     string targetMinVerString = "FWSubVersion=0x";
                     string endMinVerString = "\r\n";
                     int startMinVersion = result.IndexOf(targetMinVerString, 0);
                     int endMinVersion = result.IndexOf(endMinVerString, startMinVersion + 1);
+                    if (-1 == startMinVersion || -1 == endMinVersion)
+                        return status;
                     string minorVersion = result.Substring(startMinVersion + targetMinVerString.Length, endMinVersion - (startMinVersion + targetMinVerString.Length));
 
                     string deviceVersion = string.Format("{0}.{1}", version, minorVersion);
@@ -333,6 +346,7 @@ namespace IspRealtekMst
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -371,10 +385,10 @@ namespace IspRealtekMst
                         SafeDestroy(_process); 
                         break;
 
-                    // Ends the loop while keeping the _status already set. Timeout is not assigned
-                    // to _status here.
+                    // Ends the loop with Timeout as the result.
                     case ProcessState.Timeout:
                         DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Timeout);
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process); 
@@ -386,8 +400,8 @@ namespace IspRealtekMst
 
         /// <summary>
         /// Expects exactly six arguments, the five of ReadMstVersionStart plus args[5], an image
-        /// file name under the "image" folder. With any other count nothing runs and whatever
-        /// _status already holds is returned.
+        /// file name under the "image" folder. With any other count nothing runs and
+        /// ArgumnetsMismatch is returned.
         /// </summary>
         public int UpdateMstStart(string[] args)
         {
@@ -418,6 +432,10 @@ namespace IspRealtekMst
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
 
                 _status = UpdateMstState();
+            }
+            else
+            {
+                _status = Status.ArgumnetsMismatch;
             }
 
             return (int)_status;
@@ -489,6 +507,7 @@ namespace IspRealtekMst
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
+                            TimerStart();
                         }
                         else
                         {
@@ -527,6 +546,7 @@ namespace IspRealtekMst
 
                     case ProcessState.Timeout:
                         DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Timeout);
+                        _status = Status.Timeout;
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);

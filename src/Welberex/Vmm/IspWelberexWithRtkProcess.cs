@@ -131,8 +131,8 @@ namespace Welberex.Vmm
                 _process.StartInfo.Arguments = command;
                 _process.StartInfo.CreateNoWindow = true;
                 _process.Start();
-                // Waits at most _processTimeOutSeconds (1 s). The exit is not checked afterwards,
-                // and ReadToEnd below then blocks until the utility closes its stdout.
+                // Waits at most _processTimeOutSeconds (1 s); ReadToEnd below then blocks until the
+                // utility closes its stdout.
                 _process.WaitForExit(_processTimeOutSeconds * 1000); //Second                
                 if (isDataOutport)
                 {
@@ -153,13 +153,19 @@ namespace Welberex.Vmm
                         File.AppendAllText(_updateLogPath, output);
                     }
                 }
+                // The utility may close stdout a moment before it ends; its exit code exists only
+                // once it has ended.
+                _process.WaitForExit();
             }
             catch (Exception e)
             {
                 DebugMessage.DebugMsg.WriteLine(e.ToString());
+                // The utility did not start or its output was not logged: -1, and no process for
+                // SafeDestroy to ask about.
+                _process = null;
+                return -1;
             }
-            // If Start throws, the exception is only logged, and ExitCode is then read from a
-            // process that never ran. Callers see any nonzero value as Fail.
+            // Callers see any nonzero value as Fail.
             return _process.ExitCode;
         }
         /// <summary>
@@ -264,7 +270,8 @@ namespace Welberex.Vmm
 
         /// <summary>
         /// Takes the text after the first "Version=" up to the next CRLF and trims it, for example
-        /// "Version= 1.02\r\n" gives "1.02". It returns Success only if "Version=" is present.
+        /// "Version= 1.02\r\n" gives "1.02". It returns Success only if "Version=" and a CRLF after
+        /// it are present.
         /// </summary>
         private IspWelberexWithRtkProcess.Status ReadMstResultParser(string result)
         {
@@ -274,8 +281,10 @@ namespace Welberex.Vmm
             if (-1 != result.IndexOf(sVersion, 0))
             {
                 var startIndex = result.IndexOf(sVersion, 0);
-                // If no CRLF follows "Version=", endIndex is -1 and Substring throws.
+                // If no CRLF follows "Version=", the result is Fail.
                 var endIndex = result.IndexOf(compareWith, startIndex + 1);
+                if (-1 == endIndex)
+                    return resultCheck;
                 string ReadVersion = result.Substring(startIndex + sVersion.Length, endIndex - (startIndex + sVersion.Length));
                 ReadVersion = ReadVersion.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
@@ -383,9 +392,7 @@ namespace Welberex.Vmm
 
         public int UpdateMstStart(string[] args)
         {
-            // Any other argument count returns the current _status unchanged, which is Fail on a
-            // new instance. Read returns ArgumnetsMismatch in that case, so the two entry points
-            // differ here.
+            // Any other argument count returns ArgumnetsMismatch, as Read does.
             if (args.Length == 7)
             {
                 DebugMessage.DebugMsg.WriteLine("IspWelberexWithRtkProcess UpdateMstStart PD Data Initialization");
@@ -411,6 +418,10 @@ namespace Welberex.Vmm
                 // in its working directory. The source is <current dir>\image\<name>.
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateMstState();
+            }
+            else
+            {
+                _status = IspWelberexWithRtkProcess.Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }
