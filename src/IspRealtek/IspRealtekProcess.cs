@@ -57,8 +57,8 @@ namespace IspRealtek
         }
 
         /// <summary>
-        /// This is shared by every entry point, and each entry point assigns it, ArgumnetsMismatch on
-        /// a wrong argument count.
+        /// This is shared by every entry point, and each entry point assigns it: ArgumnetsMismatch
+        /// on a wrong argument count.
         /// </summary>
         private Status _status = Status.Fail;
 

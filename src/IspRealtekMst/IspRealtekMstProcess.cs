@@ -347,9 +347,9 @@ namespace IspRealtekMst
                             _processState = ProcessState.End;
                         }
                         break;
-                    // This state only moves on once the tool's log file exists, or the timer ends it
-                    // in Timeout. Until then the loop keeps re-entering Wait with no delay between
-                    // checks.
+                    // This state only moves on once the tool's log file exists, or the timer ends
+                    // it in Timeout. Until then the loop keeps re-entering Wait with no delay
+                    // between checks.
                     case ProcessState.Wait:
                         DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Wait.ToString());
                         if (File.Exists(_readLogPath) == true)

@@ -258,9 +258,10 @@ namespace IspRealtekMst
         }
 
         /// <summary>
-        /// Success needs "FWReadResult=Success", "FWVersion=0x" and "FWSubVersion=0x". Each value
-        /// runs from after its key to the next "\r\n". For example, "FWVersion=0x12\r\nFWSubVersion=0x05\r\n" logs
-        /// the version as "12.05".
+        /// Success needs both "FWReadResult=Success" and "FWVersion=0x". Each value runs from after
+        /// its key to the next "\r\n". For example, "FWVersion=0x12\r\nFWSubVersion=0x05\r\n" logs
+        /// the version as "12.05". Without "FWSubVersion=0x" or a "\r\n" after a value, the
+        /// result is Fail.
         /// </summary>
         private Status ReadResultParser(string result)
         {
