@@ -19,8 +19,7 @@ namespace LanmeLin
             if (args.Length == 0)
             {
                 UpdateCmd.help();
-                // Exit code 7 is hard-coded here and not taken from ReturnCode.
-                Environment.Exit(7);
+                Environment.Exit((int)ReturnCode.NotAnyArgument);
             }
 
             UpdateCmd.CheckArgument(args);
