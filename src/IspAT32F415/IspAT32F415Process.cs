@@ -282,7 +282,7 @@ namespace IspAT32F415
         /// Success needs the "MCU App Code:" marker and a CR CR LF after it; the version is the
         /// trimmed text between them. For "MCU App Code: 1.2\r\r\n", fw becomes "1.2".
         /// </summary>
-        private Status ReadMucResultParser(string result)
+        private Status ReadMcuResultParser(string result)
         {
             Status parserResult = Status.Fail;
             string startString = "MCU App Code:";
@@ -374,7 +374,7 @@ namespace IspAT32F415
                     case ProcessState.Parsing:
                         {
                             DebugMessage.DebugMsg.WriteLine("ReadMcuState = {0}", ProcessState.Parsing);
-                            _status = ReadMucResultParser(data);
+                            _status = ReadMcuResultParser(data);
                             _processState = ProcessState.End;
                             break;
                         }
@@ -570,7 +570,7 @@ namespace IspAT32F415
         /// Same extraction as the MCU parser, keyed on "CCG AP version = ", with the same Fail
         /// when no CR CR LF follows.
         /// </summary>
-        private Status ReadCGG4ResultParser(string result)
+        private Status ReadCCG4ResultParser(string result)
         {
             Status parserResult = Status.Fail;
             string startString = "CCG AP version = ";
@@ -651,7 +651,7 @@ namespace IspAT32F415
                     case ProcessState.Parsing:
                         {
                             DebugMessage.DebugMsg.WriteLine("ReadCCG4State = {0}", ProcessState.Parsing);
-                            _status = ReadCGG4ResultParser(data);
+                            _status = ReadCCG4ResultParser(data);
                             _processState = ProcessState.End;
                             break;
                         }

@@ -332,7 +332,7 @@ namespace IspAT32F415
         /// "&lt;name&gt; ver: " up to the end of the line. Returns Fail when "Component Device 0:",
         /// a label or a line end is absent.
         /// </summary>
-        private Status ReadMucResultParser(string result)
+        private Status ReadMcuResultParser(string result)
         {
             Status status = Status.Fail;
             String target = "Component Device 0:";
@@ -438,7 +438,7 @@ namespace IspAT32F415
                         break;
                     case ProcessState.Parsing:
                         WriteLine("ReadMcuState = {0}", ProcessState.Parsing);
-                        _status = ReadMucResultParser(output);
+                        _status = ReadMcuResultParser(output);
                         _processState = ProcessState.End;
 
                         break;
@@ -652,7 +652,7 @@ namespace IspAT32F415
         /// next "Application version      :" up to CRLF, else Fail. The label's run of spaces must
         /// match the tool's output exactly.
         /// </summary>
-        private Status ReadCGG4ResultParser(string result)
+        private Status ReadCCG4ResultParser(string result)
         {
             Status status = Status.Fail;
             String target = "CCG4";
@@ -752,7 +752,7 @@ namespace IspAT32F415
                         break;
                     case ProcessState.Parsing:
                         WriteLine("ReadCCG4State = {0}", ProcessState.Parsing);
-                        _status = ReadCGG4ResultParser(output);
+                        _status = ReadCCG4ResultParser(output);
                         _processState = ProcessState.End;
 
                         break;

@@ -575,7 +575,7 @@ namespace IspDMC
         /// <summary>
         /// Same layout rules as ReadDmcResultParser, keyed on "CCG4" instead of "DMC".
         /// </summary>
-        private Status ReadCGG4ResultParser(string result)
+        private Status ReadCCG4ResultParser(string result)
         {
             Status ret = Status.Fail;
             string tagDev = "CCG4";
@@ -664,7 +664,7 @@ namespace IspDMC
 
                     case ProcessState.Parsing:
                         DebugMessage.DebugMsg.WriteLine("ReadCCG4State = {0}", ProcessState.Parsing);
-                        _status = ReadCGG4ResultParser(result);
+                        _status = ReadCCG4ResultParser(result);
                         _processState = ProcessState.End;
                         break;
 

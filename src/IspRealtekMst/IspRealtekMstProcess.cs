@@ -425,7 +425,7 @@ namespace IspRealtekMst
         /// Success requires the exact text "IspResult:0x0" somewhere in the update log. Any other
         /// result, or a log without it, counts as Fail.
         /// </summary>
-        private Status UpdatePdResultParser(string result)
+        private Status UpdateMstResultParser(string result)
         {
             Status status = Status.Fail;
 
@@ -511,7 +511,7 @@ namespace IspRealtekMst
                         break;
                     case ProcessState.Parsing:
                         DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Parsing.ToString());
-                        _status = UpdatePdResultParser(result);
+                        _status = UpdateMstResultParser(result);
                         _processState = ProcessState.End;
                         break;
                     case ProcessState.End:

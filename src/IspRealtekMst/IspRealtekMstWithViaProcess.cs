@@ -446,7 +446,7 @@ namespace IspRealtekMst
         /// Success means the result file contains the text "IspResult:0x0" anywhere in it. Any
         /// other content counts as Fail.
         /// </summary>
-        private Status UpdatePdResultParser(string result)
+        private Status UpdateMstResultParser(string result)
         {
             Status status = Status.Fail;
             string targetString = "IspResult:0x0";
@@ -533,7 +533,7 @@ namespace IspRealtekMst
                     case ProcessState.Parsing:
                         DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Parsing);
 
-                        _status = UpdatePdResultParser(data);
+                        _status = UpdateMstResultParser(data);
 
                         _processState = ProcessState.End;
                         break;
