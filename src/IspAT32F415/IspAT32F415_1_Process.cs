@@ -336,7 +336,7 @@ namespace IspAT32F415
         {
             Status status = Status.Fail;
             String target = "Component Device 0:";
-            String target1 = "\r\n";
+            String lineEnd = "\r\n";
             int indexStart;
             int indexEnd;
             String readResult;
@@ -358,7 +358,7 @@ namespace IspAT32F415
                 
                 indexStart = result.IndexOf(target, indexStart + 1);
                 // The version line must end in CRLF. A bare LF would not match "\r\n".
-                indexEnd = result.IndexOf(target1, indexStart + 1);
+                indexEnd = result.IndexOf(lineEnd, indexStart + 1);
                 if (-1 == indexStart || -1 == indexEnd)
                     return status;
                 readResult = result.Substring(indexStart + target.Length, indexEnd - (indexStart + target.Length));
@@ -656,7 +656,7 @@ namespace IspAT32F415
         {
             Status status = Status.Fail;
             String target = "CCG4";
-            String target1 = "\r\n";
+            String lineEnd = "\r\n";
             int indexStart;
             int indexEnd;
             String readResult;
@@ -679,7 +679,7 @@ namespace IspAT32F415
 
                 target = "Application version      :";
                 indexStart = result.IndexOf(target, indexStart + 1);
-                indexEnd = result.IndexOf(target1, indexStart + 1);
+                indexEnd = result.IndexOf(lineEnd, indexStart + 1);
                 if (-1 == indexStart || -1 == indexEnd)
                     return status;
                 readResult = result.Substring(indexStart + target.Length, indexEnd - (indexStart + target.Length));
@@ -962,7 +962,7 @@ namespace IspAT32F415
         {
             Status status = Status.Fail;
             String target;
-            String target1 = "\r\n";
+            String lineEnd = "\r\n";
             int indexStart;
             int indexEnd;
             String readResult;
@@ -975,7 +975,7 @@ namespace IspAT32F415
                 target = "Application ver:";
                 indexStart = result.IndexOf(target, indexStart + 1);
 
-                indexEnd = result.IndexOf(target1, indexStart + 1);
+                indexEnd = result.IndexOf(lineEnd, indexStart + 1);
                 if (-1 == indexStart || -1 == indexEnd)
                     return status;
 

@@ -288,7 +288,7 @@ namespace IspDMC
 
             Status ret = Status.Fail;
             string tagDev = "DMC";
-            string tagisF = "\r\n";
+            string lineEnd = "\r\n";
             if (-1 != result.IndexOf(tagDev, 0))
             {
                 int index = result.IndexOf(tagDev, 0);
@@ -297,23 +297,23 @@ namespace IspDMC
                 tagDev = "Current image                 : ";
                 index = result.IndexOf(tagDev, index + 1);
 
-                int indexF = result.IndexOf(tagisF, index + 1);
-                if (-1 == index || -1 == indexF)
+                int lineEndIndex = result.IndexOf(lineEnd, index + 1);
+                if (-1 == index || -1 == lineEndIndex)
                     return ret;
                 // tagDev now holds the current image name, not a tag.
-                tagDev = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
+                tagDev = result.Substring(index + tagDev.Length, lineEndIndex - (index + tagDev.Length));
 
                 // Skips forward to the section describing the current image, so the version read
                 // below belongs to it.
-                index = result.IndexOf(tagDev, indexF + 1);
+                index = result.IndexOf(tagDev, lineEndIndex + 1);
 
                 tagDev = "Application Version   : ";
                 index = result.IndexOf(tagDev, index + 1);
 
-                indexF = result.IndexOf(tagisF, index + 1);
-                if (-1 == index || -1 == indexF)
+                lineEndIndex = result.IndexOf(lineEnd, index + 1);
+                if (-1 == index || -1 == lineEndIndex)
                     return ret;
-                string ver = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
+                string ver = result.Substring(index + tagDev.Length, lineEndIndex - (index + tagDev.Length));
                 ver = ver.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
                 DebugMessage.DebugMsg.WriteLine($"[{_chipName}] Version={ver}");
@@ -579,7 +579,7 @@ namespace IspDMC
         {
             Status ret = Status.Fail;
             string tagDev = "CCG4";
-            string tagisF = "\r\n";
+            string lineEnd = "\r\n";
             if (-1 != result.IndexOf(tagDev, 0))
             {
                 int index = result.IndexOf(tagDev, 0);
@@ -587,20 +587,20 @@ namespace IspDMC
                 tagDev = "Current image                 : ";
                 index = result.IndexOf(tagDev, index + 1);
 
-                int indexF = result.IndexOf(tagisF, index + 1);
-                if (-1 == index || -1 == indexF)
+                int lineEndIndex = result.IndexOf(lineEnd, index + 1);
+                if (-1 == index || -1 == lineEndIndex)
                     return ret;
-                tagDev = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
+                tagDev = result.Substring(index + tagDev.Length, lineEndIndex - (index + tagDev.Length));
 
-                index = result.IndexOf(tagDev, indexF + 1);
+                index = result.IndexOf(tagDev, lineEndIndex + 1);
 
                 tagDev = "Application Version   : ";
                 index = result.IndexOf(tagDev, index + 1);
 
-                indexF = result.IndexOf(tagisF, index + 1);
-                if (-1 == index || -1 == indexF)
+                lineEndIndex = result.IndexOf(lineEnd, index + 1);
+                if (-1 == index || -1 == lineEndIndex)
                     return ret;
-                string ver = result.Substring(index + tagDev.Length, indexF - (index + tagDev.Length));
+                string ver = result.Substring(index + tagDev.Length, lineEndIndex - (index + tagDev.Length));
                 ver = ver.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
                 DebugMessage.DebugMsg.WriteLine($"[{_chipName}] Version={ver}");

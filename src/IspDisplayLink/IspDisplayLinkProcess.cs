@@ -307,18 +307,18 @@ namespace IspDisplayLink
         private Status ReadResultParser(string result)
         {
             Status status = Status.Fail;
-            string _versionHeadSearch = "Backup FW Version:";
-            string _versionTailSearch = "\r\n";
+            string versionHeadSearch = "Backup FW Version:";
+            string versionTailSearch = "\r\n";
 
-            if (-1 != result.IndexOf(_versionHeadSearch, 0))
+            if (-1 != result.IndexOf(versionHeadSearch, 0))
             {
-                int headPosition = result.IndexOf(_versionHeadSearch, 0);
+                int headPosition = result.IndexOf(versionHeadSearch, 0);
                 // The search starts after the head, so the CRLF taken is the first one that ends
                 // the version line.
-                int tailPosition = result.IndexOf(_versionTailSearch, headPosition + 1);
+                int tailPosition = result.IndexOf(versionTailSearch, headPosition + 1);
                 if (-1 == tailPosition)
                     return status;
-                string rightstrOfQVersion = result.Substring(headPosition + _versionHeadSearch.Length, tailPosition - (headPosition + _versionHeadSearch.Length));
+                string rightstrOfQVersion = result.Substring(headPosition + versionHeadSearch.Length, tailPosition - (headPosition + versionHeadSearch.Length));
                 rightstrOfQVersion = rightstrOfQVersion.Trim();
                 DebugMsg.WriteLine(result);
                 DebugMsg.WriteLine(string.Format("[{0}] Version={1}", _chipName, rightstrOfQVersion));

@@ -292,18 +292,18 @@ namespace IspGenesys
         public Status ReadHubResultParser(string result)
         {
             Status exitStatus = Status.Fail;
-            string finidStr = "Return_Value = ";
+            string findStr = "Return_Value = ";
             string endStr = "\r\n";
             int startIndex = -1;
             int endIndex = -1;
             string buff = "";
-            if (-1 != result.IndexOf(finidStr, 0))
+            if (-1 != result.IndexOf(findStr, 0))
             {
-                startIndex = result.IndexOf(finidStr, 0);
+                startIndex = result.IndexOf(findStr, 0);
                 endIndex = result.IndexOf(endStr, startIndex + 1);
                 // Takes the text between the marker and the next CRLF, trimmed. For example,
                 // "Return_Value = 0123\r\n" gives "0123".
-                buff = result.Substring(startIndex + finidStr.Length, endIndex - (startIndex + finidStr.Length));
+                buff = result.Substring(startIndex + findStr.Length, endIndex - (startIndex + findStr.Length));
                 buff = buff.Trim();
                 DebugMsg.WriteLine(result);
                 DebugMsg.WriteLine(string.Format("[{0}] Version={1}", _chipName, buff));
@@ -456,10 +456,10 @@ namespace IspGenesys
             // The layer is padded to two digits to match the tool's log line. For example, layer
             // "2" gives "Hub 02 update firmware complete". int.Parse throws if the layer is not
             // numeric once "T" has been stripped.
-            string updateCompletef = string.Format("Hub {0:D2} update firmware complete",int.Parse(_layer));
+            string updateComplete = string.Format("Hub {0:D2} update firmware complete",int.Parse(_layer));
             int percent100;
 
-            percent100 = result.IndexOf(updateCompletef, 0);
+            percent100 = result.IndexOf(updateComplete, 0);
             if (-1 != percent100)
             {
                 DebugMsg.WriteLine(result);
@@ -670,18 +670,18 @@ namespace IspGenesys
         public Status ReadPdResultParser(string result)
         {
             Status exitStatus = Status.Fail;
-            string finidStr = "[PD](";
+            string findStr = "[PD](";
             string endStr = ")";
             int startIndex = -1;
             int endIndex = -1;
             string buff = "";
-            if (-1 != result.IndexOf(finidStr, 0))
+            if (-1 != result.IndexOf(findStr, 0))
             {
-                startIndex = result.IndexOf(finidStr, 0);
+                startIndex = result.IndexOf(findStr, 0);
                 endIndex = result.IndexOf(endStr, startIndex + 1);
                 // Takes the text between "[PD](" and the first ")" after it. For example, "[PD](
                 // 1.2.3 )" gives "1.2.3".
-                buff = result.Substring(startIndex + finidStr.Length, endIndex - (startIndex + finidStr.Length));
+                buff = result.Substring(startIndex + findStr.Length, endIndex - (startIndex + findStr.Length));
                 buff = buff.Trim();
                 DebugMsg.WriteLine(result);
                 DebugMsg.WriteLine(string.Format("[{0}] Version={1}", _chipName, buff));

@@ -236,8 +236,8 @@ namespace IspVia
                 {
                     // int.Parse with HexNumber throws FormatException on an empty or non-hex Pid,
                     // and the exception leaves this method before SaveIni runs.
-                    var pidFirst = (int.Parse(hubInfo.Pid, NumberStyles.HexNumber) - 1);
-                    vidPid = $"{hubInfo.Vid}{pidFirst.ToString("x4")}".ToUpper();
+                    var usb2Pid = (int.Parse(hubInfo.Pid, NumberStyles.HexNumber) - 1);
+                    vidPid = $"{hubInfo.Vid}{usb2Pid.ToString("x4")}".ToUpper();
                 }
 
                 if (ViaUsbCode.ViaTargetIdUsb2.TryGetValue(vidPid, out usb2Id))
@@ -314,8 +314,8 @@ namespace IspVia
             var vidPid = $"{hubInfo.Vid}{hubInfo.Pid.Replace("0", "2")}";
             if (hubInfo.Vid != "2109")
             {
-                var pidFirst = (int.Parse(hubInfo.Pid, NumberStyles.HexNumber) - 1);
-                vidPid = $"{hubInfo.Vid}{pidFirst.ToString("x4")}".ToUpper();
+                var usb2Pid = (int.Parse(hubInfo.Pid, NumberStyles.HexNumber) - 1);
+                vidPid = $"{hubInfo.Vid}{usb2Pid.ToString("x4")}".ToUpper();
             }
             hubInfo.VidPid = vidPid;
 

@@ -291,8 +291,8 @@ namespace IspVia
             // A PID that is not hex makes int.Parse throw.
             if (vid != "2109")
             {
-                int nextPID = int.Parse(pid, System.Globalization.NumberStyles.HexNumber) - 1;
-                vidPid = string.Format("{0}{1}", vid, nextPID.ToString("x4")).ToUpper();
+                int usb2Pid = int.Parse(pid, System.Globalization.NumberStyles.HexNumber) - 1;
+                vidPid = string.Format("{0}{1}", vid, usb2Pid.ToString("x4")).ToUpper();
             }
             // If the key has no match in ViaTargetIdUsb2, no target entry is written, and the USB2
             // section stays empty after the delete above.
