@@ -267,7 +267,7 @@ namespace IspAT32F415
                 _vid = args[2];
                 _pid = args[3];
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\at32";
+                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _readLogPath = string.Format("{0}\\{1}", _workingDirectory, _readLogName);
                 _status = ReadMcuState();
             }
@@ -417,10 +417,10 @@ namespace IspAT32F415
                 _pid = args[3];
                 _image = args[4];
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\at32";
+                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _updateLogPath = string.Format("{0}\\{1}", _workingDirectory, _updateLogName);
                 _sourceImagePath = System.Environment.CurrentDirectory + "\\image\\" + _image;
-                _destImagePath = System.Environment.CurrentDirectory + "\\tools\\at32\\" + _image;
+                _destImagePath = System.Environment.CurrentDirectory + "\\tools\\" + _toolFolder + "\\" + _image;
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateMcuState();
@@ -555,7 +555,7 @@ namespace IspAT32F415
                 _vid = args[2];
                 _pid = args[3];
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\at32";
+                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _readLogPath = string.Format("{0}\\{1}", _workingDirectory, _readLogName);                
                 _status = ReadCCG4State();
             }
@@ -693,10 +693,10 @@ namespace IspAT32F415
                 _pid = args[3];
                 _image = args[4];
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\at32";
+                _workingDirectory = System.Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _updateLogPath = string.Format("{0}\\{1}", _workingDirectory, _updateLogName);
                 _sourceImagePath = System.Environment.CurrentDirectory + "\\image\\" + _image;
-                _destImagePath = System.Environment.CurrentDirectory + "\\tools\\at32\\" + _image;
+                _destImagePath = System.Environment.CurrentDirectory + "\\tools\\" + _toolFolder + "\\" + _image;
                 DeleteAllFile(Directory.GetFiles(_workingDirectory, _searchImageType));
                 CopyFiletoToolPath(_sourceImagePath, _destImagePath);
                 _status = UpdateCCG4State();

@@ -228,7 +228,7 @@ namespace IspRealtekMst
                 // This builds the text searched for in hub instance IDs, for example
                 // "VID_0BDA&PID_5411".
                 _vidPid = "VID_" + _vid + "&PID_" + _pid;
-                _workingDirectory = Environment.CurrentDirectory + "\\tools\\realtek_mst";
+                _workingDirectory = Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _readLogPath = _workingDirectory + "\\" + _readLogName;
 
                 // Flow execution

@@ -333,7 +333,7 @@ namespace IspVia
                 // The case of the VID and PID must match the instance ID, because Contains is
                 // case-sensitive.
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = Environment.CurrentDirectory + "\\tools\\via_old";
+                _workingDirectory = Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _readLogPath = string.Format("{0}\\{1}", _workingDirectory, _readLogName);
                 _status = ReadHubState();
             }
@@ -460,12 +460,12 @@ namespace IspVia
                 _pdImage = args[6];
                 _memoryShare = args[7];
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = Environment.CurrentDirectory + "\\tools\\via_old";
+                _workingDirectory = Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _updateLogPath = string.Format("{0}\\{1}", _workingDirectory, _updateLogName);
                 _sourceImagePath = Environment.CurrentDirectory + "\\image\\" + _image;
-                _destImagePath = Environment.CurrentDirectory + "\\tools\\via_old\\Bin\\" + _image;
+                _destImagePath = Environment.CurrentDirectory + "\\tools\\" + _toolFolder + "\\Bin\\" + _image;
                 _sourcePdImagePath = Environment.CurrentDirectory + "\\image\\" + _pdImage;
-                _destPdImagePath = Environment.CurrentDirectory + "\\tools\\via_old\\VL10x_Bin\\" + _pdImage;
+                _destPdImagePath = Environment.CurrentDirectory + "\\tools\\" + _toolFolder + "\\VL10x_Bin\\" + _pdImage;
                 // The settings file has to name the image before the tool runs. Only the hub image
                 // name goes into it; the PD image is found through the VL10x_Bin folder.
                 WriteViaToolInifile(CmdList.UpdateHub, _workingDirectory, _vid, _pid, _image, _memoryShare);
@@ -490,10 +490,10 @@ namespace IspVia
                 _image = args[5];
                 _memoryShare = "0";
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = Environment.CurrentDirectory + "\\tools\\via_old";
+                _workingDirectory = Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _updateLogPath = string.Format("{0}\\{1}", _workingDirectory, _updateLogName);
                 _sourceImagePath = Environment.CurrentDirectory + "\\image\\" + _image;
-                _destImagePath = Environment.CurrentDirectory + "\\tools\\via_old\\Bin\\" + _image;
+                _destImagePath = Environment.CurrentDirectory + "\\tools\\" + _toolFolder + "\\Bin\\" + _image;
                 WriteViaToolInifile(CmdList.UpdateHub, _workingDirectory, _vid, _pid, _image, _memoryShare);
                 /*刪除資料夾內所有檔案*/
                 DeleteAllFile(Directory.GetFiles(_workingDirectory + "\\Bin", _searchImageType));
@@ -657,7 +657,7 @@ namespace IspVia
                 _pid = args[3];
                 _memoryShare = "1";
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = Environment.CurrentDirectory + "\\tools\\via_old";
+                _workingDirectory = Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _readLogPath = string.Format("{0}\\{1}", _workingDirectory, _readLogName);
                 WriteViaToolInifile(CmdList.ReadViaPdVersion, _workingDirectory, _vid, _pid, "", _memoryShare);
                 _status = ReadPdState();
@@ -811,12 +811,12 @@ namespace IspVia
                 _pdImage = args[6];
                 _memoryShare = args[7];
                 _vidPid = string.Format("VID_{0}&PID_{1}", _vid, _pid);
-                _workingDirectory = Environment.CurrentDirectory + "\\tools\\via_old";
+                _workingDirectory = Environment.CurrentDirectory + "\\tools\\" + _toolFolder;
                 _updateLogPath = string.Format("{0}\\{1}", _workingDirectory, _updateLogName);
                 _sourceImagePath = Environment.CurrentDirectory + "\\image\\" + _image;
-                _destImagePath = Environment.CurrentDirectory + "\\tools\\via_old\\Bin\\" + _image;
+                _destImagePath = Environment.CurrentDirectory + "\\tools\\" + _toolFolder + "\\Bin\\" + _image;
                 _sourcePdImagePath = Environment.CurrentDirectory + "\\image\\" + _pdImage; 
-                _destPdImagePath = Environment.CurrentDirectory + "\\tools\\via_old\\VL10x_Bin\\" + _pdImage;
+                _destPdImagePath = Environment.CurrentDirectory + "\\tools\\" + _toolFolder + "\\VL10x_Bin\\" + _pdImage;
                 WriteViaToolInifile(CmdList.UpdateHub, _workingDirectory, _vid, _pid, _image, _memoryShare);
                 /*刪除資料夾內所有檔案*/
                 DeleteAllFile(Directory.GetFiles(_workingDirectory + "\\Bin", _searchImageType));
