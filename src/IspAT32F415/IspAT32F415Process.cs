@@ -214,7 +214,7 @@ namespace IspAT32F415
             DebugMessage.DebugMsg.WriteLine("TimerStart Timeout={0}s", _timeOut);
             // The first tick fires at once (due time 0) and then every _interval ms, on a
             // thread-pool thread, separate from the state loop.
-            this._timerOut = new Timer(new TimerCallback(TimeOutCount), null, 0, _interval);
+            this._timerOut = new Timer(TimeOutCount, null, 0, _interval);
         }
 
         void TimerStop()

@@ -247,7 +247,7 @@ namespace IspAT32F415
         {
             WriteLine("TimerStart Timeout={0}s", _timeOut);
             // The due time is 0, so the first tick fires at once and then every _interval ms.
-            _timerOut = new System.Threading.Timer(new System.Threading.TimerCallback(TimeOutCount), null, 0, _interval);
+            _timerOut = new System.Threading.Timer(TimeOutCount, null, 0, _interval);
         }
 
         private void TimerStop()

@@ -335,7 +335,7 @@ namespace IspRealtekMst
                         break;
                     case ProcessState.ReadVersion:
                         DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.ReadVersion.ToString());
-                        if (CreateProcess(ProcessState.ReadVersion, _toolName, string.Format(GetCommand(CmdList.ReadRtkMstVersion)), true) == 0)
+                        if (CreateProcess(ProcessState.ReadVersion, _toolName, GetCommand(CmdList.ReadRtkMstVersion), true) == 0)
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);
@@ -486,7 +486,7 @@ namespace IspRealtekMst
                         break;
                     case ProcessState.Update:
                         DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Update.ToString());
-                        if (CreateProcess(ProcessState.Update, _toolName, string.Format(GetCommand(CmdList.UpdateRtkMst)), true) == 0)
+                        if (CreateProcess(ProcessState.Update, _toolName, GetCommand(CmdList.UpdateRtkMst), true) == 0)
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);

@@ -343,7 +343,7 @@ namespace IspRealtekMst
 
                     case ProcessState.ReadVersion:
                         DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.ReadVersion);
-                        if (CreateProcess(ProcessState.ReadVersion, _toolName, string.Format(GetCommand(CmdList.ReadRtkMstVersion)), true) == 0)
+                        if (CreateProcess(ProcessState.ReadVersion, _toolName, GetCommand(CmdList.ReadRtkMstVersion), true) == 0)
                         {
                             _processState = ProcessState.Wait;
                             SafeDestroy(_process);

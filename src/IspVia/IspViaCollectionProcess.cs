@@ -69,7 +69,7 @@ namespace IspVia
             }
         };
 
-        private IspViaCollectionProcess.ProcessState _processState;
+        private ProcessState _processState;
         private Process _process;
         private bool _isStart;
         private System.Threading.Timer _timerOut;

@@ -20,7 +20,7 @@ namespace Welberex.Vmm
         #endregion
 
         #region fields
-        private IspWelberexWithRtkProcess.ProcessState _processState;
+        private ProcessState _processState;
 
         private Process _process;
         private bool _isStart;
@@ -39,7 +39,7 @@ namespace Welberex.Vmm
         private string _readLogPath = "";
         private string _updateLogPath = "";
         private Timer _timerOut;
-        private IspWelberexWithRtkProcess.Status _status = IspWelberexWithRtkProcess.Status.Fail;
+        private Status _status = Status.Fail;
         private int _seconds;
 
         private int _processTimeOutSeconds = 1;
@@ -110,7 +110,7 @@ namespace Welberex.Vmm
         /// With isDataOutport, stdout is appended to the read or update log chosen by state, and
         /// for any other state the output is discarded.
         /// </summary>
-        private int CreateProcess(IspWelberexWithRtkProcess.ProcessState state, string toolName, string command, bool isDataOutport)
+        private int CreateProcess(ProcessState state, string toolName, string command, bool isDataOutport)
         {
             try
             {
@@ -142,13 +142,13 @@ namespace Welberex.Vmm
                     if (output.Contains("\0")) {
                         output = output.Replace("\0", "");
                     }
-                    if (state == IspWelberexWithRtkProcess.ProcessState.ReadVersion)
+                    if (state == ProcessState.ReadVersion)
                     {
                         // Append, not overwrite. The Start state deletes the log beforehand, so
                         // the file holds output from this run only.
                         File.AppendAllText(_readLogPath, output);
                     }
-                    else if(state == IspWelberexWithRtkProcess.ProcessState.Update)
+                    else if(state == ProcessState.Update)
                     {
                         File.AppendAllText(_updateLogPath, output);
                     }
@@ -210,7 +210,7 @@ namespace Welberex.Vmm
             }
             else
             {
-                _processState = IspWelberexWithRtkProcess.ProcessState.Timeout;
+                _processState = ProcessState.Timeout;
                 _seconds = 0;
                 _timerOut.Dispose();
             }
@@ -221,7 +221,7 @@ namespace Welberex.Vmm
         /// Returns null for CmdList.None, since TryGetValue overwrites the initial "" with the
         /// default value.
         /// </summary>
-        private string GetCommand(IspWelberexWithRtkProcess.CmdList cmdType)
+        private string GetCommand(CmdList cmdType)
         {
             string strResult = "";
             Commands.TryGetValue(cmdType, out strResult);
@@ -240,7 +240,7 @@ namespace Welberex.Vmm
             if (args.Length == 6)
             {
                 _isStart = true;
-                _processState = IspWelberexWithRtkProcess.ProcessState.Start;
+                _processState = ProcessState.Start;
                 _chipName = args[1].ToUpper();
                 // The utility is given the chip name without its "_RTK" suffix, for example
                 // "ABC_RTK" becomes "ABC".
@@ -263,7 +263,7 @@ namespace Welberex.Vmm
             }
             else
             {
-                _status = IspWelberexWithRtkProcess.Status.ArgumnetsMismatch;
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }
@@ -273,9 +273,9 @@ namespace Welberex.Vmm
         /// "Version= 1.02\r\n" gives "1.02". It returns Success only if "Version=" and a CRLF after
         /// it are present.
         /// </summary>
-        private IspWelberexWithRtkProcess.Status ReadMstResultParser(string result)
+        private Status ReadMstResultParser(string result)
         {
-            IspWelberexWithRtkProcess.Status resultCheck = IspWelberexWithRtkProcess.Status.Fail;
+            Status resultCheck = Status.Fail;
             string sVersion =    "Version=";
             string compareWith = "\r\n";
             if (-1 != result.IndexOf(sVersion, 0))
@@ -289,7 +289,7 @@ namespace Welberex.Vmm
                 ReadVersion = ReadVersion.Trim();
                 DebugMessage.DebugMsg.WriteLine(result);
                 DebugMessage.DebugMsg.WriteLine(string.Format("[{0}] Version={1}", _chipName, ReadVersion));
-                resultCheck = IspWelberexWithRtkProcess.Status.Success;
+                resultCheck = Status.Success;
             }
             return resultCheck;
         }
@@ -298,7 +298,7 @@ namespace Welberex.Vmm
         /// State loop: Start deletes the old log, then CheckDevice, ReadVersion, Wait, Parsing and
         /// End. Timeout exits directly. The loop only stops once End or Timeout clears _isStart.
         /// </summary>
-        private IspWelberexWithRtkProcess.Status ReadMstState()
+        private Status ReadMstState()
         {
             string result = "";
             List<USB.USBHub> hubList = new List<USB.USBHub>();
@@ -306,17 +306,17 @@ namespace Welberex.Vmm
             {
                 switch (_processState)
                 {
-                    case IspWelberexWithRtkProcess.ProcessState.Start:
-                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Start);
+                    case ProcessState.Start:
+                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Start);
                         if (System.IO.File.Exists(_readLogPath))
                         {
                             System.IO.File.Delete(_readLogPath);
                         }
-                        _processState = IspWelberexWithRtkProcess.ProcessState.CheckDevice;
+                        _processState = ProcessState.CheckDevice;
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.CheckDevice:
-                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", IspWelberexWithRtkProcess.ProcessState.CheckDevice);
+                    case ProcessState.CheckDevice:
+                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.CheckDevice);
                         hubList = USBLib.USB.GetHubList();
                         if (hubList.Exists(x => x.HubInstanceID.Contains(_vidPid)))
                         {
@@ -324,60 +324,60 @@ namespace Welberex.Vmm
                             // The hub's BcdDevice is stored in result, but Wait overwrites it with
                             // the log text before parsing.
                             result = hubList.Find(x => x.HubInstanceID.Contains(_vidPid)).BcdDevice.ToUpper();
-                            _processState = IspWelberexWithRtkProcess.ProcessState.ReadVersion;
+                            _processState = ProcessState.ReadVersion;
                         }
                         else
                         {
-                            _processState = IspWelberexWithRtkProcess.ProcessState.End;
-                            _status = IspWelberexWithRtkProcess.Status.DeviceNotFound;
+                            _processState = ProcessState.End;
+                            _status = Status.DeviceNotFound;
                         }
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.ReadVersion:
-                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", IspWelberexWithRtkProcess.ProcessState.ReadVersion);
-                        if (CreateProcess(IspWelberexWithRtkProcess.ProcessState.ReadVersion, _toolName, string.Format(GetCommand(IspWelberexWithRtkProcess.CmdList.ReadVersion)
+                    case ProcessState.ReadVersion:
+                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.ReadVersion);
+                        if (CreateProcess(ProcessState.ReadVersion, _toolName, string.Format(GetCommand(CmdList.ReadVersion)
                             , _iChipName, _vid, _pid, _i2cAddress), true) == 0)
                         {
-                            _processState = IspWelberexWithRtkProcess.ProcessState.Wait;
+                            _processState = ProcessState.Wait;
                             SafeDestroy(_process);
                         }
                         else
                         {
-                            _status = IspWelberexWithRtkProcess.Status.Fail;
-                            _processState = IspWelberexWithRtkProcess.ProcessState.End;
+                            _status = Status.Fail;
+                            _processState = ProcessState.End;
                         }
                         break;
 
                     // Spins with no delay until the log file exists. Nothing in the shown code
                     // starts the timer, so only the file appearing ends this state.
-                    case IspWelberexWithRtkProcess.ProcessState.Wait:
-                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Wait);
+                    case ProcessState.Wait:
+                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Wait);
                         if (System.IO.File.Exists(_readLogPath))
                         {
                             DebugMessage.DebugMsg.WriteLine("File.Exists {0}", _readLogPath);
                             result = System.IO.File.ReadAllText(_readLogPath);
-                            _processState = IspWelberexWithRtkProcess.ProcessState.Parsing;
+                            _processState = ProcessState.Parsing;
                         }
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.Parsing:
-                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Parsing);
+                    case ProcessState.Parsing:
+                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Parsing);
                         _status = ReadMstResultParser(result);
-                        _processState = IspWelberexWithRtkProcess.ProcessState.End;
+                        _processState = ProcessState.End;
                         break;
 
                     // _status keeps whatever an earlier state set, either DeviceNotFound, Fail or
                     // the parser's result.
-                    case IspWelberexWithRtkProcess.ProcessState.End:
-                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", IspWelberexWithRtkProcess.ProcessState.End);
+                    case ProcessState.End:
+                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.End);
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
                         break;
 
                     // _status is not set to Timeout here, so the previous value is returned.
-                    case IspWelberexWithRtkProcess.ProcessState.Timeout:
-                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Timeout);
+                    case ProcessState.Timeout:
+                        DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Timeout);
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
@@ -397,7 +397,7 @@ namespace Welberex.Vmm
             {
                 DebugMessage.DebugMsg.WriteLine("IspWelberexWithRtkProcess UpdateMstStart PD Data Initialization");
                 _isStart = true;
-                _processState = IspWelberexWithRtkProcess.ProcessState.Start;
+                _processState = ProcessState.Start;
                 _chipName = args[1].ToUpper();
                 _iChipName = _chipName.Replace("_RTK", "");
                 _vid = args[2];
@@ -421,23 +421,23 @@ namespace Welberex.Vmm
             }
             else
             {
-                _status = IspWelberexWithRtkProcess.Status.ArgumnetsMismatch;
+                _status = Status.ArgumnetsMismatch;
             }
             return (int)_status;
         }
         /// <summary>
         /// Success only if the log contains "update Success". The match is case-sensitive.
         /// </summary>
-        private IspWelberexWithRtkProcess.Status UpdateMstResultParser(string result)
+        private Status UpdateMstResultParser(string result)
         {
-            IspWelberexWithRtkProcess.Status readCheck = IspWelberexWithRtkProcess.Status.Fail;
+            Status readCheck = Status.Fail;
             string compareWith = "update Success";
             int index = result.IndexOf(compareWith, 0);
             if (-1 != index)
             {
                 DebugMessage.DebugMsg.WriteLine(result);
                 DebugMessage.DebugMsg.WriteLine(string.Format("[{0}] FW Update successful", _chipName));
-                readCheck = IspWelberexWithRtkProcess.Status.Success;
+                readCheck = Status.Success;
             }
             return readCheck;
         }
@@ -445,7 +445,7 @@ namespace Welberex.Vmm
         /// Same state sequence as the read loop, but it runs Update instead of ReadVersion and does
         /// not read BcdDevice.
         /// </summary>
-        private IspWelberexWithRtkProcess.Status UpdateMstState()
+        private Status UpdateMstState()
         {
             string result = "";
             List<USB.USBHub> hubList = new List<USB.USBHub>();
@@ -453,71 +453,71 @@ namespace Welberex.Vmm
             {
                 switch (_processState)
                 {
-                    case IspWelberexWithRtkProcess.ProcessState.Start:
-                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Start);
+                    case ProcessState.Start:
+                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Start);
                         if (System.IO.File.Exists(_updateLogPath))
                         {
                             System.IO.File.Delete(_updateLogPath);
                         }
-                        _processState = IspWelberexWithRtkProcess.ProcessState.CheckDevice;
+                        _processState = ProcessState.CheckDevice;
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.CheckDevice:
-                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", IspWelberexWithRtkProcess.ProcessState.CheckDevice);
+                    case ProcessState.CheckDevice:
+                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.CheckDevice);
                         hubList = USBLib.USB.GetHubList();
                         if (hubList.Exists(x => x.HubInstanceID.Contains(_vidPid)))
                         {
                             DebugMessage.DebugMsg.WriteLine("Device Found = {0}", _vidPid);
-                            _processState = IspWelberexWithRtkProcess.ProcessState.Update;
+                            _processState = ProcessState.Update;
                         }
                         else
                         {
-                            _processState = IspWelberexWithRtkProcess.ProcessState.End;
-                            _status = IspWelberexWithRtkProcess.Status.DeviceNotFound;
+                            _processState = ProcessState.End;
+                            _status = Status.DeviceNotFound;
                         }
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.Update:
-                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Update);
-                        if (CreateProcess(IspWelberexWithRtkProcess.ProcessState.Update, _toolName, string.Format(GetCommand(IspWelberexWithRtkProcess.CmdList.Update)
+                    case ProcessState.Update:
+                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Update);
+                        if (CreateProcess(ProcessState.Update, _toolName, string.Format(GetCommand(CmdList.Update)
                             , _iChipName, _vid, _pid, _i2cAddress, _image), true) == 0)
                         {
-                            _processState = IspWelberexWithRtkProcess.ProcessState.Wait;
+                            _processState = ProcessState.Wait;
                             SafeDestroy(_process);
                         }
                         else
                         {
-                            _status = IspWelberexWithRtkProcess.Status.Fail;
-                            _processState = IspWelberexWithRtkProcess.ProcessState.End;
+                            _status = Status.Fail;
+                            _processState = ProcessState.End;
                         }
                         break;
                     // Same unbounded spin as in the read loop, waiting for the update log to
                     // appear.
-                    case IspWelberexWithRtkProcess.ProcessState.Wait:
-                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Wait);
+                    case ProcessState.Wait:
+                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Wait);
                         if (System.IO.File.Exists(_updateLogPath))
                         {
                             DebugMessage.DebugMsg.WriteLine("File.Exists {0}", _updateLogPath);
                             result = System.IO.File.ReadAllText(_updateLogPath);
-                            _processState = IspWelberexWithRtkProcess.ProcessState.Parsing;
+                            _processState = ProcessState.Parsing;
                         }
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.Parsing:
-                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Parsing);
+                    case ProcessState.Parsing:
+                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Parsing);
                         _status = UpdateMstResultParser(result);
-                        _processState = IspWelberexWithRtkProcess.ProcessState.End;
+                        _processState = ProcessState.End;
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.End:
-                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", IspWelberexWithRtkProcess.ProcessState.End);
+                    case ProcessState.End:
+                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.End);
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
                         break;
 
-                    case IspWelberexWithRtkProcess.ProcessState.Timeout:
-                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", IspWelberexWithRtkProcess.ProcessState.Timeout);
+                    case ProcessState.Timeout:
+                        DebugMessage.DebugMsg.WriteLine("UpdateMstState = {0}", ProcessState.Timeout);
                         _isStart = false;
                         TimerStop();
                         SafeDestroy(_process);
