@@ -348,7 +348,7 @@ namespace Welberex.Vmm
                         }
                         break;
 
-                    // Spins with no delay until the log file exists. Nothing in the shown code
+                    // Spins with no delay until the log file exists. Nothing in the read flow
                     // starts the timer, so only the file appearing ends this state.
                     case ProcessState.Wait:
                         DebugMessage.DebugMsg.WriteLine("ReadMstState = {0}", ProcessState.Wait);
