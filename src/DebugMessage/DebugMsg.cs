@@ -83,8 +83,8 @@ namespace DebugMessage
             string dayInfo = string.Format("{0} : ", TD);
             StringBuilder data = new StringBuilder(dayInfo);
             data.Append(message);
-            foreach (string dataSting in subMessage)
-                data.Append(dataSting+" ");
+            foreach (string dataString in subMessage)
+                data.Append(dataString+" ");
             data.Append("\r\n");
             if (_enable)
             {
@@ -98,8 +98,8 @@ namespace DebugMessage
         {
             DateTime TD = DateTime.Now;        
             StringBuilder data = new StringBuilder(string.Format("{0} : ", TD));
-            foreach (string dataSting in message)
-                data.Append(dataSting+ " ");
+            foreach (string dataString in message)
+                data.Append(dataString+ " ");
 
             if (_enable)
             {

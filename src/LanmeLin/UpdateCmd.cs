@@ -21,7 +21,7 @@ namespace LanmeLin
         /// <summary>
         /// Just compare two chip choose to avoid choosing wrong chip and failing.
         /// </summary>
-        static readonly Dictionary<string, string> SelecVenders = new Dictionary<string, string> 
+        static readonly Dictionary<string, string> SelectVendors = new Dictionary<string, string> 
         {
             { "VL822-Q7T",           "VIA_HUB"    },     { "VL817-Q7",          "VIA_HUB"    },
             { "VL105_VIA",           "VIA_VIA_PD" },
@@ -241,7 +241,7 @@ namespace LanmeLin
                         case "-v":
                             // With only "-v" given, args[1] throws IndexOutOfRangeException, which
                             // the catch turns into ArgumnetsMismatch rather than a crash.
-                            if (SelecVenders.TryGetValue(args[1].ToUpper(), out string command))
+                            if (SelectVendors.TryGetValue(args[1].ToUpper(), out string command))
                             {
                                 // The handler's int is cast straight to ReturnCode, so a handler
                                 // may return a value with no named member; the final log still
@@ -250,8 +250,8 @@ namespace LanmeLin
                             }
                             else
                             {
-                                // A chip missing from SelecVenders is reported here, but a value
-                                // present in SelecVenders with no key in Commands (such as
+                                // A chip missing from SelectVendors is reported here, but a value
+                                // present in SelectVendors with no key in Commands (such as
                                 // "VIA_VIA_PD") throws KeyNotFoundException and ends as
                                 // ArgumnetsMismatch instead.
                                 returnCode = ReturnCode.ChipNotSupport;
@@ -263,7 +263,7 @@ namespace LanmeLin
                         case "-u":
                             // Reuses the out variable declared in the Version case; both cases
                             // share one switch scope, so declaring it again would not compile.
-                            if (SelecVenders.TryGetValue(args[1].ToUpper(), out command))
+                            if (SelectVendors.TryGetValue(args[1].ToUpper(), out command))
                             {
                                 // Update handlers get the same full args array; whether a layer,
                                 // one image, or the hub image, PD image and MemoryShare follow is
