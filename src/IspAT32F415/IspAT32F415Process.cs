@@ -310,7 +310,6 @@ namespace IspAT32F415
         private Status ReadMcuState()
         {
             string data = "";
-            List<USB.USBDevice> usbDevices = new List<USB.USBDevice>();
             while (_isStart)
             {
                 switch (_processState)
@@ -454,7 +453,6 @@ namespace IspAT32F415
         private Status UpdateMcuState()
         {
             string data = "";
-            List<USB.USBDevice> usbDevices = new List<USB.USBDevice>();
             while (_isStart)
             {
                 switch (_processState)
@@ -593,7 +591,6 @@ namespace IspAT32F415
         private Status ReadCCG4State()
         {
             string data = "";
-            List<USB.USBDevice> usbDevices = new List<USB.USBDevice>();
             while (_isStart)
             {
                 switch (_processState)
@@ -727,7 +724,6 @@ namespace IspAT32F415
         private Status UpdateCCG4State()
         {
             string data = "";
-            List<USB.USBDevice> usbDevices = new List<USB.USBDevice>();
             while (_isStart)
             {
                 switch (_processState)

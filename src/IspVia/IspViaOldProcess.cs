@@ -533,7 +533,6 @@ namespace IspVia
         private Status UpdateHubState()
         {
             string result = "";
-            List<USB.USBHub> DevicesArr = new List<USB.USBHub>();
             while (_isStart == true)
             {
                 switch (_processState)
@@ -854,7 +853,6 @@ namespace IspVia
         private Status UpdatePdState()
         {
             string result = "";
-            List<USB.USBHub> DevicesArr = new List<USB.USBHub>();
             while (_isStart == true)
             {
                 switch (_processState)
